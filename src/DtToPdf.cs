@@ -235,7 +235,7 @@ namespace DataTableToPDF
                 BaseFont baseFont = BaseFont.CreateFont(BaseFont.HELVETICA, "Cp1252", false);
 
                 // create a new font using the above BaseFont and assign some properties
-                Font fRed = new Font(baseFont, 24f, Font.ITALIC, Color.RED);
+                Font fRed = new Font(baseFont, 24f, Font.ITALIC, BaseColor.Red);
 
                 // create a new paragraph that uses the above font object, add it to it, and do some formatting
                 Paragraph pRedBold = new Paragraph("THIS REPORT WAS CREATED WITH A TRIAL COMPONENT", fRed)
@@ -291,7 +291,7 @@ namespace DataTableToPDF
                     BaseFont baseFont = BaseFont.CreateFont(BaseFont.HELVETICA, "Cp1252", false);
 
                     // create a new font using the above BaseFont and assign some properties
-                    Font fTitle = new Font(baseFont, 24f, Font.BOLD, Color.BLACK);
+                    Font fTitle = new Font(baseFont, 24f, Font.BOLD, BaseColor.Black);
 
                     // create a new paragraph that uses the above font object, add it to it, and do some formatting
                     Paragraph pTitle = new Paragraph(ReportTitle, fTitle)
@@ -327,7 +327,7 @@ namespace DataTableToPDF
                     BaseFont baseFont = BaseFont.CreateFont(BaseFont.HELVETICA, "Cp1252", false);
 
                     // create a new font using the above BaseFont and assign some properties
-                    Font fTxtBold = new Font(baseFont, 12f, Font.BOLD, Color.BLACK);
+                    Font fTxtBold = new Font(baseFont, 12f, Font.BOLD, BaseColor.Black);
 
 
                     // add the value to the cell using the bold font

@@ -536,7 +536,7 @@ namespace DataTableToPDF
                     if (numericCols.Contains(col) && processExcludeList)
                     {
                         // sum the totals in this column
-                        fieldVal = mainDt.AsEnumerable().Sum(x => Convert.ToDecimal(x[fieldName]));
+                        fieldVal = mainDt.AsEnumerable().Sum(x => IsColumnNumeric(x[fieldName].ToString()) ? Convert.ToDecimal(x[fieldName]) : 0);
 
                         // build the totals string
                         total = fieldVal.ToString();

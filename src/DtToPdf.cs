@@ -472,7 +472,7 @@ namespace DataTableToPDF
             }
         }
 
-        //檢查數值是否為數字
+        // check whether a value is a number
         private bool IsColumnNumeric(string columnValue)
         {
             bool result = false;
@@ -497,7 +497,7 @@ namespace DataTableToPDF
             return result;
         }
 
-        // 取得TotalsStr以「|」分隔的字串
+        // build the totals string, delimited by ExportRowDelimiter
         private string GenerateTotalsStr(DataTable mainDt, List<int> numericCols)
         {
             string totalStr = string.Empty;

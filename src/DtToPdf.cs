@@ -119,7 +119,7 @@ namespace DataTableToPDF
                     if (MainDt == null || MainDt.Rows.Count == 0)
                     {
                         // if no records are found, print a message
-                        AddCellToPDf("No records found", 1, true, false);
+                        AddCellToPDf("No records found", PdfPCell.ALIGN_CENTER, true, false);
                     }
 
                     else

@@ -265,8 +265,7 @@ namespace DataTableToPDF
                 if (!string.IsNullOrEmpty(LogoImgPath))
                 {
                     // create a new image object and load the graphic into it
-                    iTextSharp.text.Image pgImage = null;
-                    pgImage = iTextSharp.text.Image.GetInstance(LogoImgPath);
+                    iTextSharp.text.Image pgImage = iTextSharp.text.Image.GetInstance(LogoImgPath);
 
                     // add the image to the document and set it as ready for printing
                     pdfDocument.Add(pgImage);
@@ -480,10 +479,7 @@ namespace DataTableToPDF
             try
             {
                 // if either of the below conversions fail, result will be false
-                int intVal = 0;
-                decimal decVal = 0;
-
-                if (Int32.TryParse(columnValue, out intVal) || decimal.TryParse(columnValue, out decVal))
+                if (Int32.TryParse(columnValue, out _) || decimal.TryParse(columnValue, out _))
                 {
                     result = true;
                 }

@@ -383,7 +383,7 @@ namespace DataTableToPDF
             {
                 string colVal = string.Empty;
                 short pdfAlign;
-                bool isNumberRow = false;
+                bool isNumberCell = false;
 
                 // we use this to determine whether or not to export a column as a number
                 bool firstRow = true;
@@ -401,7 +401,7 @@ namespace DataTableToPDF
                         // check to see if we need to preserve number-aligned
                         if (firstRow && IsColumnNumeric(colVal))
                         {
-                            isNumberRow = true;
+                            isNumberCell = true;
                             numberCol.Add(col);
                         }
 
@@ -409,11 +409,11 @@ namespace DataTableToPDF
                         {
                             // check to see if we need to preserve number-aligned for this row
                             if (numberCol.Contains(col))
-                                isNumberRow = true;
+                                isNumberCell = true;
                         }
 
                         // define PDF cell alignment
-                        if (isNumberRow)
+                        if (isNumberCell)
                             pdfAlign = PdfPCell.ALIGN_RIGHT;
                         else
                             pdfAlign = PdfPCell.ALIGN_CENTER;
@@ -423,8 +423,8 @@ namespace DataTableToPDF
                         AddCellToPDf(colVal, pdfAlign, false);
 
 
-                        // reset isNumberRow to its default for the next body cell
-                        isNumberRow = false;
+                        // reset isNumberCell to its default for the next body cell
+                        isNumberCell = false;
                     }
 
                     // if this is the 1st record, it is no longer the fist row.
@@ -503,7 +503,7 @@ namespace DataTableToPDF
             decimal fieldVal = 0;
 
             int col = 0;
-            bool processExcludeList;
+            bool includeInTotals;
 
             try
             {
@@ -521,15 +521,15 @@ namespace DataTableToPDF
                     // to see if it is included in the exclude list.
                     //we then process totals on columns not included in the exclude list
                     if (ExcludeTotalColumnList != null && ExcludeTotalColumnList.Contains(col + 1))
-                        processExcludeList = false;
+                        includeInTotals = false;
                     else
-                        processExcludeList = true;
+                        includeInTotals = true;
 
 
 
                     // if this is a number column, run the sum expression for the col in the DataTable
                     // also, if this column should be included in the totals, (according to the ExcludeTotalColumnList property)
-                    if (numericCols.Contains(col) && processExcludeList)
+                    if (numericCols.Contains(col) && includeInTotals)
                     {
                         // sum the totals in this column
                         fieldVal = mainDt.AsEnumerable().Sum(x => IsColumnNumeric(x[fieldName].ToString()) ? Convert.ToDecimal(x[fieldName]) : 0);
